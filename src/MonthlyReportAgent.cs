@@ -13,17 +13,15 @@ using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.Contract.Messaging;
 using Evritra.VantageService.Utilities.EventHub;
 using Evritra.VantageService.Utilities.LogUtil;
-using Evritra.VantageService.Utilities.Mutex;
-using Evritra.VantageService.Utilities.Notification.Toast.Contract;
 using Evritra.VantageService.Utilities.SerializeUtil;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SmartCareSDK;
-using NotificationModel = Evritra.VantageService.Utilities.Notification.Toast.Contract.NotificationModel;
-using NotificationTriggers = Evritra.VantageService.Utilities.Notification.Toast.Contract.NotificationTriggers;
 
 namespace Evritra.Vantage.SmartPerformanceAddin
 {
+    using RpcClient = Evritra.Vantage.RpcClient.RpcClient;
+
     public class MonthlyReportAgent
     {
         private static string LastMonthlyReportTimeName = "SmartPerformance.LastMonthlyReportTime";

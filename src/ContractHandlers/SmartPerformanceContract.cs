@@ -6,6 +6,7 @@ namespace Evritra.Vantage.SmartPerformanceAddin.ContractHandlers
     using Evritra.VantageService.Utilities.Contract;
     using Evritra.VantageService.Utilities.EventHub;
     using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
+    using Evritra.VantageService.Utilities.LogUtil;
     using Evritra.VantageService.Utilities.SerializeUtil;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
@@ -112,6 +113,7 @@ namespace Evritra.Vantage.SmartPerformanceAddin.ContractHandlers
                             catch (Exception ex)
                             {
                                 LogUtil.Logger.Debug(ex.Message);
+                                callTerminitedEvent.Set();
                             }
                         });
                         callTerminitedEvent.Wait();
@@ -251,6 +253,7 @@ namespace Evritra.Vantage.SmartPerformanceAddin.ContractHandlers
                             catch (Exception ex)
                             {
                                 LogUtil.Logger.Debug(ex.Message);
+                                callTerminitedEvent.Set();
                             }
                         });
                         callTerminitedEvent.Wait();

@@ -13,10 +13,12 @@ using Evritra.VantageService.Utilities.EventHub;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using Evritra.VantageService.Utilities.EventHub.Subscription;
 using Evritra.VantageService.Utilities.LogUtil;
-using Evritra.VantageService.Utilities.RegistryOperator;
+using SerializeUtil = Evritra.VantageService.Utilities.SerializeUtil;
 
 namespace Evritra.Vantage.SmartPerformanceAddin.Entry
 {
+    using RpcClient = Evritra.Vantage.RpcClient.RpcClient;
+
     /// <summary>
     /// Export AddinEntry for Vantage framework
     /// </summary>
