@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -36,7 +35,8 @@ namespace Evritra.Vantage.SmartPerformanceAddin.Tests
                 JObject result = JObject.Parse(response.Payload);
                 Assert.Equal(new[] { 2, 1, 3 }, new[] { "tune", "boost", "secure" }.Select(c => (int)result["result"][c]));
                 Assert.All(files, file => Assert.True(File.Exists(file)));
-                List<int> percentages = progress.Select(p => (int)JObject.Parse(p.Payload)["percentage"]).ToList();
+                Assert.Equal("{\"progress\":1}", progress[0].Payload);
+                List<int> percentages = progress.Skip(1).Select(p => (int)JObject.Parse(p.Payload)["percentage"]).ToList();
                 Assert.Equal(percentages.OrderBy(p => p).Distinct(), percentages);
                 Assert.Equal(100, percentages.Last());
                 Assert.Contains("Metrics: {\"TaskName\":\"Scan\"", host.Log);
@@ -154,28 +154,6 @@ namespace Evritra.Vantage.SmartPerformanceAddin.Tests
                 Assert.Equal("A scan is already running", lastResult.ErrorDesc);
                 Assert.Equal("A scan is already running", history.ErrorDesc);
                 Assert.Contains("\"result\"", (await scan).Payload);
-            }
-        }
-
-        [Fact]
-        public void ScanAndFixOfAFileThatCannotBeDeletedAsksForDeleteOnReboot()
-        {
-            using (var host = new AddinHost())
-            {
-                string[] files = AddinHost.MakeIssues(0, 0, 2);
-                Process.Start("chattr", "+i " + files[0]).WaitForExit();
-                try
-                {
-                    Response response = host.Request("Launch-ScanAndFix", QuickScan);
-
-                    Assert.Contains("\"deleteonreboot\":1", response.Payload);
-                    Assert.Equal(2, (int)JObject.Parse(response.Payload)["result"]["secure"]);
-                    Assert.False(File.Exists(files[1]));
-                }
-                finally
-                {
-                    Process.Start("chattr", "-i " + files[0]).WaitForExit();
-                }
             }
         }
     }

@@ -701,6 +701,7 @@ namespace Evritra.Vantage.SmartPerformanceAddin.ContractHandlers
             catch (Exception ex)
             {
                 LogUtil.Logger.Error("Check whether send progress got exception:" + ex.Message + ". Default should send.");
+                shouldReport = true;
             }
 
             return shouldReport;
