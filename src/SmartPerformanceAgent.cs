@@ -370,6 +370,7 @@ namespace Evritra.Vantage.SmartPerformanceAddin
 
             WaitForGetHistory();
             WaitForGetScanResult();
+            _gettingScanFixSummaryEvent.Wait();
             IsScaning = true;
         }
 

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
+using Evritra.Vantage.SmartPerformanceAddin.ContractHandlers;
 using Evritra.VantageService.Utilities.Contract;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -56,6 +59,48 @@ namespace Evritra.Vantage.SmartPerformanceAddin.Tests
                 Assert.Contains("\"deleteonreboot\":0", response.Payload);
                 Assert.All(files, file => Assert.False(File.Exists(file)));
                 Assert.Contains("\"TaskParm\":\"{\\\"name\\\":\\\"ScanAndFix\\\",\\\"firstScan\\\":true}\"", host.Log);
+            }
+        }
+
+        [Fact]
+        public void ScanRequestsWithAPayloadThatIsNoJsonLeaveNoThreadSpinningAndOneWithNoneStillRuns()
+        {
+            using (var host = new AddinHost())
+            {
+                Assert.NotEqual(0, host.Request("Launch-Scan", "{bad").ErrorCode);
+                Assert.NotEqual(0, host.Request("Launch-ScanAndFix", "{bad").ErrorCode);
+                TimeSpan before = Process.GetCurrentProcess().TotalProcessorTime;
+                Thread.Sleep(1000);
+                Assert.True(Process.GetCurrentProcess().TotalProcessorTime - before < TimeSpan.FromMilliseconds(500));
+
+                Assert.Contains("\"result\"", host.Request("Launch-ScanAndFix").Payload);
+                Assert.Equal(0, host.Request("Get-History", "{\"datefilterType\":\"C\"}").ErrorCode);
+            }
+        }
+
+        [Fact]
+        public async Task ALaunchScanWaitsForARunningScanFixSummary()
+        {
+            using (var host = new AddinHost())
+            {
+                string historyFile = Path.Combine(SmartPerformanceContract.SdkAgent._dbPath, "ScanHistory.json");
+                string kept = File.Exists(historyFile) ? File.ReadAllText(historyFile) : "[]";
+                Directory.CreateDirectory(SmartPerformanceContract.SdkAgent._dbPath);
+                File.WriteAllText(historyFile, "[" + string.Join(",", Enumerable.Repeat("{\"Fixed\":true,\"Tune\":1}", 200000)) + "]");
+                try
+                {
+                    Task<Response> summary = Task.Run(() => host.Request("Get-ScanFixSummary"));
+                    Assert.True(host.WaitForLog("Begin to fetch last scan and fix result"));
+
+                    Assert.Contains("\"result\"", host.Request("Launch-Scan", QuickScan).Payload);
+
+                    Assert.Equal(0, (await summary).ErrorCode);
+                    Assert.True(host.Log.IndexOf("End to fetch last scan fix summary") < host.Log.IndexOf("Begin to scan"));
+                }
+                finally
+                {
+                    File.WriteAllText(historyFile, kept);
+                }
             }
         }
 

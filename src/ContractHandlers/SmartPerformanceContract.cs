@@ -89,6 +89,7 @@ namespace Evritra.Vantage.SmartPerformanceAddin.ContractHandlers
                     {
                         SdkAgent.ProgressEvent -= MonitorHander;
                         currentProgress = int.MinValue;
+                        running = false;
                     }))
                     {
                         string result = null;
@@ -232,6 +233,7 @@ namespace Evritra.Vantage.SmartPerformanceAddin.ContractHandlers
                     {
                         SdkAgent.ProgressEvent -= MonitorHander;
                         currentProgress = int.MinValue;
+                        running = false;
                     }))
                     {
                         Stopwatch sw = new Stopwatch();
@@ -247,7 +249,7 @@ namespace Evritra.Vantage.SmartPerformanceAddin.ContractHandlers
                                     SdkAgent.WaitingForReadyToScan();
                                     SdkAgent.SubscribeEvent(MonitorHander);
                                 }
-                                result = SdkAgent.ScanAndFix(scanRequest.ScanType);
+                                result = SdkAgent.ScanAndFix(scanRequest?.ScanType);
                                 callTerminitedEvent.Set();
                             }
                             catch (Exception ex)
