@@ -71,7 +71,8 @@ namespace Evritra.Vantage.SmartPerformanceAddin.Tests
                 MonthlyReportAgent.ShowMonthlyReport(data);
 
                 Assert.Equal(new ulong[] { 2, 1536 * 1024, 1, 768 * 1024, 1 }, new[] { (ulong)data.TuneCount, data.TuneSize, (ulong)data.BoostCount, data.BoostSize, (ulong)data.SecureCount });
-                Assert.True(host.WaitForLog("dca48e5e111a46abaec5302918116a6f"));
+                Assert.True(host.WaitForLog("Get message response"));
+                Assert.Contains("dca48e5e111a46abaec5302918116a6f", host.Log);
                 Assert.Contains("1.5 MB", host.Log);
                 Assert.Contains("768 KB", host.Log);
             }

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Evritra.Vantage.SmartPerformanceAddin.ContractHandlers;
@@ -63,19 +63,26 @@ namespace Evritra.Vantage.SmartPerformanceAddin.Tests
         }
 
         [Fact]
-        public void ScanRequestsWithAPayloadThatIsNoJsonLeaveNoThreadSpinningAndOneWithNoneStillRuns()
+        public void ScanRequestsWithAPayloadThatIsNoJsonLetTheirProgressGoAndOneWithNoneStillRuns()
         {
             using (var host = new AddinHost())
             {
-                Assert.NotEqual(0, host.Request("Launch-Scan", "{bad").ErrorCode);
-                Assert.NotEqual(0, host.Request("Launch-ScanAndFix", "{bad").ErrorCode);
-                TimeSpan before = Process.GetCurrentProcess().TotalProcessorTime;
-                Thread.Sleep(1000);
-                Assert.True(Process.GetCurrentProcess().TotalProcessorTime - before < TimeSpan.FromMilliseconds(500));
+                WeakReference scanProgress = RequestFailing(host, "Launch-Scan", "{bad");
+                WeakReference scanAndFixProgress = RequestFailing(host, "Launch-ScanAndFix", "{bad");
+                SpinWait.SpinUntil(() => { GC.Collect(); GC.WaitForPendingFinalizers(); return !scanProgress.IsAlive && !scanAndFixProgress.IsAlive; }, 3000);
+                Assert.False(scanProgress.IsAlive || scanAndFixProgress.IsAlive, "a progress task still runs after the answer");
 
                 Assert.Contains("\"result\"", host.Request("Launch-ScanAndFix").Payload);
                 Assert.Equal(0, host.Request("Get-History", "{\"datefilterType\":\"C\"}").ErrorCode);
             }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static WeakReference RequestFailing(AddinHost host, string command, string payload)
+        {
+            var progress = new List<Response>();
+            Assert.NotEqual(0, host.Request(command, payload, progress).ErrorCode);
+            return new WeakReference(progress);
         }
 
         [Fact]
