@@ -13,7 +13,7 @@ namespace Evritra.Vantage.SmartPerformanceAddin
     public class SmartPerformanceAgent
     {
 
-        private readonly ManualResetEventSlim _manualEvent = new ManualResetEventSlim(true);
+        private readonly ManualResetEventSlim _scanningEvent = new ManualResetEventSlim(true);
         private readonly ManualResetEventSlim _fetchHistoryEvent = new ManualResetEventSlim(true);
         private readonly ManualResetEventSlim _gettingScanFixSummaryEvent = new ManualResetEventSlim(true);
         private readonly ManualResetEventSlim _getScanResultEvent = new ManualResetEventSlim(true);
@@ -44,7 +44,7 @@ namespace Evritra.Vantage.SmartPerformanceAddin
 
         }
 
-        public void WaitForScanToExit() => _manualEvent.Wait();
+        public void WaitForScanToExit() => _scanningEvent.Wait();
 
         public void WaitForGetHistory()
         {
@@ -69,9 +69,9 @@ namespace Evritra.Vantage.SmartPerformanceAddin
                 _isScaning = value;
 
                 if (_isScaning)
-                    _manualEvent.Reset();
+                    _scanningEvent.Reset();
                 else
-                    _manualEvent.Set();
+                    _scanningEvent.Set();
             }
         }
 
