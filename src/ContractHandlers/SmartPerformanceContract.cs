@@ -388,8 +388,8 @@ namespace Evritra.Vantage.SmartPerformanceAddin.ContractHandlers
 
                 lock (_syncLock)
                 {
-                    // If p.2 is not NULL, we add p.2 to our callback list and our task can report progress
-                    // If there are two or more processes to call p.2, our callback list will store the all Progress delegates that need to be called.
+                    // If progressCallback is not NULL, we add it to our callback list and our task can report progress
+                    // If there are two or more processes to call with a progressCallback, our callback list will store the all Progress delegates that need to be called.
                     if (progressCallback != null)
                     {
                         _callbacks.Add(progressCallback);
