@@ -269,7 +269,7 @@ namespace Evritra.Vantage.SmartPerformanceAddin.ContractHandlers
                         }
                         if (!EnvironmentManager.IsScheduleScan)
                         {
-                            bool isCanceled = (result != null && result.Contains("\"state\":true")) ? true : false;
+                            bool isCanceled = result != null && result.Contains("\"state\":true");
                             var statusMsg = isCanceled ? "Cancel" : "Success";
 
                             ScanParam scanParam = new ScanParam()
@@ -540,7 +540,7 @@ namespace Evritra.Vantage.SmartPerformanceAddin.ContractHandlers
                                             request.Time,
                                             "00:00:00",
                                             days,
-                                            (short)2
+                                            2
                                         )
                                     },
                                 },
