@@ -263,53 +263,47 @@ namespace Evritra.Vantage.SmartPerformanceAddin.Entry
             if (type == "onuntitledprogress")
             {
                 id = "046e2e14-f876-4fde-87b9-6021abf33108";
-                string messagesTargetValue = "{\"contract\":\"" + ContractName +
+                return "{\"contract\":\"" + ContractName +
                     "\",\"command\":\"" + CommandName +
                     "\",\"payload\":\"{" +
                     "'id':'" + id + "'," +
                     "'associatedApp':'" + AssociatedApp + "'," +
                     "'requestingComponent':'" + RequestingComponent + "'" +
                     "}\"}";
-                return messagesTargetValue;
             }
 
             if (type == "onprogress")
             {
                 id = "0B6DFEF5-851A-4BA1-9E98-AEDD1E777820";
-                string messagesTargetValue = "{\"contract\":\"" + ContractName +
+                return "{\"contract\":\"" + ContractName +
                     "\",\"command\":\"" + CommandName +
                     "\",\"payload\":\"{" +
                     "'id':'" + id + "'," +
                     "'associatedApp':'" + AssociatedApp + "'," +
                     "'requestingComponent':'" + RequestingComponent + "'" +
                     "}\"}";
-                return messagesTargetValue;
             }
 
             if (type == "reboot")
             {
                 id = RebootMessageNotificationID;
-                string messagesTargetValue = "{\"contract\":\"" + ContractName +
+                return "{\"contract\":\"" + ContractName +
                     "\",\"command\":\"" + CommandName +
                     "\",\"payload\":\"{" +
                     "'id':'" + id + "'," +
                     "'associatedApp':'" + AssociatedApp + "'," +
                     "'requestingComponent':'" + RequestingComponent + "'" +
                     "}\"}";
-                return messagesTargetValue;
             }
 
             id = "19023D68-8FF8-46E9-A40D-53236CF3AB95";
-            {
-                string messagesTargetValue = "{\"contract\":\"" + ContractName +
-                    "\",\"command\":\"" + CommandName +
-                    "\",\"payload\":\"{" +
-                    "'id':'" + id + "'," +
-                    "'associatedApp':'" + AssociatedApp + "'," +
-                    "'requestingComponent':'" + RequestingComponent + "'" +
-                    "}\"}";
-                return messagesTargetValue;
-            }
+            return "{\"contract\":\"" + ContractName +
+                "\",\"command\":\"" + CommandName +
+                "\",\"payload\":\"{" +
+                "'id':'" + id + "'," +
+                "'associatedApp':'" + AssociatedApp + "'," +
+                "'requestingComponent':'" + RequestingComponent + "'" +
+                "}\"}";
         }
 
         private string BuildExpiredDaysRequest(int remainDays)
