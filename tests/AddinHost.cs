@@ -22,11 +22,13 @@ namespace Evritra.Vantage.SmartPerformanceAddin.Tests
         private static readonly string Root = Path.Combine(Path.GetTempPath(), "SmartPerformanceTests-" + Environment.ProcessId);
         private static readonly string ScanFolder = Path.Combine(Root, "scan");
         private readonly StringWriter log = new StringWriter();
+        private readonly TextWriter synchronizedLog;
         private readonly TextWriter standardError = Console.Error;
 
         public AddinHost()
         {
-            Console.SetError(TextWriter.Synchronized(log));
+            synchronizedLog = TextWriter.Synchronized(log);
+            Console.SetError(synchronizedLog);
             using (var catalog = new DirectoryCatalog(AppContext.BaseDirectory, "Evritra.Vantage.SmartPerformanceAddin.dll"))
             using (var container = new CompositionContainer(catalog))
             {
@@ -36,7 +38,19 @@ namespace Evritra.Vantage.SmartPerformanceAddin.Tests
 
         public IAddin Addin { get; }
 
-        public string Log => log.ToString();
+        /// <summary>
+        /// The log so far, read under the synchronized writer's lock, which its writes hold, so no write is read halfway.
+        /// </summary>
+        public string Log
+        {
+            get
+            {
+                lock (synchronizedLog)
+                {
+                    return log.ToString();
+                }
+            }
+        }
 
         [ModuleInitializer]
         internal static void SetUp()
